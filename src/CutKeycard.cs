@@ -19,8 +19,7 @@ namespace CutKeycard
 
                 string tResult = "";
 
-                // A provider value with no case leaves tResult empty, so it is logged as
-                // completed.
+                // A provider value with no case is logged as not supported, not as completed.
                 switch ((Infrastructure.Common.Enums.KeyCardProvider)keyCardData.KeyCardProvider)
                 {
                     case Infrastructure.Common.Enums.KeyCardProvider.Salto:
@@ -40,6 +39,9 @@ namespace CutKeycard
                             break;
                     case  KeyCardProvider.HotelTronix:
                         tResult = HotelTronix.CheckInGuest(keyCardData);
+                        break;
+                    default:
+                        tResult = "Key card provider " + keyCardData.KeyCardProvider + " is not supported.";
                         break;
                 }
 

@@ -31,37 +31,41 @@ namespace CutKeycard
         static string mFilename = "";
         static string mApiURL = "";
         static HttpClient _client = new HttpClient();
+        // Held by the service so polling runs until OnStop disposes it; OnStart makes a new one.
+        System.Timers.Timer mTimer;
 
         protected override void OnStart(string[] args)
         {
             CustomLogger.CreateLog(-1, LordaliaLogType.Application, mFilename);
             CustomLogger.CreateLog(-1, LordaliaLogType.Application, "API Service Started (CutKeyCard)");
 
-            System.Timers.Timer tTimer = new System.Timers.Timer();
-            tTimer.Elapsed += new System.Timers.ElapsedEventHandler(Timer_Elapsed);
+            mTimer = new System.Timers.Timer();
+            mTimer.Elapsed += new System.Timers.ElapsedEventHandler(Timer_Elapsed);
             // Elapsed runs on a thread-pool thread, so a new tick can fire while the previous one
             // is still running.
-            tTimer.Interval = 5000; //5 seconds
-            tTimer.Enabled = true;
-            tTimer.Start();
+            mTimer.Interval = 5000; //5 seconds
+            mTimer.Enabled = true;
+            mTimer.Start();
 
-            CustomLogger.CreateLog(-1, LordaliaLogType.Application, "Starting " + (tTimer.Interval / 1000).ToString() + " second timer.");
+            CustomLogger.CreateLog(-1, LordaliaLogType.Application, "Starting " + (mTimer.Interval / 1000).ToString() + " second timer.");
         }
 
         protected override void OnStop()
         {
+            mTimer.Dispose();
             CustomLogger.CreateLog(-1, LordaliaLogType.Application, "API Service Stopped (CutKeyCard)");
         }
 
         private void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
+            // Skips the tick while an earlier request is still being processed. This stops two
+            // ticks from reading the same file.
+            // A skipped tick returns before the try, so its finally does not clear the flag.
+            if (mBusy) return;
+            mBusy = true;
+
             try
             {
-                // Skips the tick while an earlier request is still being processed. This stops two
-                // ticks from reading the same file.
-                if (mBusy) return;
-                mBusy = true;
-
                 try
                 {
                     Infrastructure.Common.Structs.KeyCardInfo tKeyCardData = readDataFile();
@@ -120,8 +124,8 @@ namespace CutKeycard
         }
 
         /// <summary>
-        /// The POST is not awaited, so only exceptions raised before the task is returned reach the
-        /// catch. The outcome of the request is never checked.
+        /// Waits for the POST, so a failed request or an error status reaches the catch and is
+        /// logged.
         /// </summary>
         public static void SetReservationKeyCardCreatedTrue(string pVenueID, int pReservationID)
         {
@@ -129,7 +133,7 @@ namespace CutKeycard
             {
                 var tQueryString = "/apiInterfaces/SetReservationKeyCardCreatedTrue?pVenueID=" + pVenueID + "&pReservationID=" + pReservationID.ToString();
 
-                _client.PostAsync(mApiURL + tQueryString, null);
+                _client.PostAsync(mApiURL + tQueryString, null).Result.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
             {

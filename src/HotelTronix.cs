@@ -47,11 +47,11 @@ namespace CutKeycard
                 string tResponseData = string.Empty;
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
-                // Polls the socket with no delay until data arrives or 15 s pass. On timeout the
-                // method returns "".
-                while (string.IsNullOrEmpty(tResponseData))
+                // Polls the socket with no delay until the reply holds ETX or 15 s pass. A reply
+                // can arrive over several reads, so each read is appended.
+                while (!tResponseData.Contains("ETX"))
                 {
-                    tResponseData = getSocketData(s, 1024);
+                    tResponseData += getSocketData(s, 1024);
                     if (sw.ElapsedMilliseconds >= 15 * 1000)
                     {
                         break;
@@ -64,7 +64,8 @@ namespace CutKeycard
                     //Trim the BCC byte off the end since it will cause a problem.
                     tResponseData = tResponseData.Substring(0, tResponseData.IndexOf("ETX"));
                     // A response with no ETX makes the Substring above throw.
-                    tResponseData = tResponseData.Replace("STX", "").Replace("ETX", "");
+                    // An ACK before the frame is dropped with the markers.
+                    tResponseData = tResponseData.Replace("ACK", "").Replace("STX", "").Replace("ETX", "");
                     // Drops the first four characters after STX. For example, "STX01030ETX"
                     // followed by the check byte becomes "0". A body shorter than four characters
                     // throws here.
@@ -116,7 +117,8 @@ namespace CutKeycard
                     }
                 }
             }
-            return "";
+            // No reply came within 15 s, so no card is known to be cut.
+            return "No reply from the encoder.";
         }
 
         /// <summary>
@@ -141,6 +143,7 @@ namespace CutKeycard
                 {
                     tReturnValue = ob.ToString();
                 }
+                rk.Close();
             }
             if (string.IsNullOrEmpty(tReturnValue) && !string.IsNullOrEmpty(pKeyCardData.KeyCardDeviceID))
             {
@@ -261,8 +264,7 @@ namespace CutKeycard
         }
 
         /// <summary>
-        /// Reads at most 1024 bytes in one Receive call. Unfilled buffer bytes stay 0 and come
-        /// after ETX, so the parser cuts them off.
+        /// Reads at most 1024 bytes in one Receive call and keeps only the bytes received.
         /// </summary>
         private static string getSocketData(Socket pSocket, int pLength)
         {
@@ -272,7 +274,7 @@ namespace CutKeycard
                 if (pSocket.Available > 0)
                 {
                     Byte[] receiveBytes = new byte[1024];
-                    pSocket.Receive(receiveBytes);
+                    Array.Resize(ref receiveBytes, pSocket.Receive(receiveBytes));
                     tReturnValue = GetString(receiveBytes);
 
                     CustomLogger.CreateLog(-1, LordaliaLogType.General, "ResponseData: " + tReturnValue);
@@ -303,7 +305,7 @@ namespace CutKeycard
                 } else if (bytes[i] == 0x06)
                 {
                     tReturnValue += "ACK";
-                } else if (bytes[i] == 0x0F)
+                } else if (bytes[i] == 0x15)
                 {
                     tReturnValue += "NAK";
                 } else
@@ -346,8 +348,8 @@ namespace CutKeycard
         }
         /// <summary>
         /// Frames a marker string. "&lt;STX&gt;A&lt;ETX&gt;" becomes 02 41 03 42, where the last
-        /// byte is the XOR of everything after the first byte. With an ACK, the leading 0x00 is the
-        /// byte skipped, so 0x06 and 0x02 enter the check byte.
+        /// byte is the XOR of everything after the first byte. With an &lt;ACK&gt; marker, the leading
+        /// 0x00 is the byte skipped, so 0x06 and 0x02 enter the check byte.
         /// </summary>
         private static byte[] convertDataToBytes(string pData)
         {
@@ -356,9 +358,9 @@ namespace CutKeycard
             List<byte> tStartBytes, tEndBytes;
             tStartBytes = new List<byte>();
             tEndBytes = new List<byte>();
-            if (pData.Contains("ACK"))
+            if (pData.Contains("<ACK>"))
             {
-                pData = pData.Replace("ACK", string.Empty);
+                pData = pData.Replace("<ACK>", string.Empty);
                 tStartBytes.Add(0x00);
                 tStartBytes.Add(0x06);
             }

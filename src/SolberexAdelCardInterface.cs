@@ -69,8 +69,8 @@ namespace CutKeycard
 
         /// <summary>
         /// Returns "" when the reservation ID is not positive or the card is inactive. Also returns
-        /// "" after a successful NewKey, or after an exception, which is logged. A non-zero library
-        /// code becomes its text plus " !".
+        /// "" after a successful NewKey. An exception is logged and its message returned. A
+        /// non-zero library code becomes its text plus " !".
         /// </summary>
         public static string CheckInGuest(Infrastructure.Common.Structs.KeyCardInfo pKeyCardData)
         {
@@ -98,45 +98,52 @@ namespace CutKeycard
                                             getPublisherID(pKeyCardData.KeyCardUserType),
                                             getTMPublisherID(pKeyCardData.KeyCardUserGroup));
 
-                            if (tResult == 0)
+                            try
                             {
-                                // The layout is arrival yyyyMMdd, then ETA without colons, then
-                                // departure yyyyMMdd, then ETD without colons. An ETA of "14:00"
-                                // becomes "1400", so HH:mm times give 8+4+8+4 = 24 characters.
-                                // DateTime.Parse uses the service's current culture.
-                                char[] tDateTimeString = (DateTime.Parse(pKeyCardData.ArrivalDate).ToString("yyyyMMdd") + pKeyCardData.ETA.Replace(":", "").ToString() + DateTime.Parse(pKeyCardData.DepartureDate).ToString("yyyyMMdd") + pKeyCardData.ETD.Replace(":", "").ToString()).ToCharArray();
-                                // ProductName is passed as the room number.
-                                char[] tProductString = pKeyCardData.ProductName.ToCharArray();
-                                // The same gate string is sent for every card.
-                                char[] tAccessString = "010203".ToCharArray();
-                                char[] tGuestName = (pKeyCardData.ContactFirstName + " " + pKeyCardData.ContactLastName).ToCharArray();
-                                char[] tGuestID = pKeyCardData.ContactID.ToString().ToCharArray();
-                                char[] tTrackOne = "".ToCharArray();
-                                char[] tTrackTwo = "".ToCharArray();
-
-                                // overflag is 1 and breakfast is 0 for every card. Both track
-                                // buffers are empty.
-                                tResult = NewKey(tProductString, tAccessString, tDateTimeString, tGuestName, tGuestID, 1, out tUID, tTrackOne, tTrackTwo, 0);
                                 if (tResult == 0)
                                 {
-                                    // The reservation is marked as having a card only after NewKey
-                                    // returns 0.
-                                    CutKeycardService.SetReservationKeyCardCreatedTrue(pKeyCardData.VenueID, pKeyCardData.ReservationID);
+                                    // The layout is arrival yyyyMMdd, then ETA without colons, then
+                                    // departure yyyyMMdd, then ETD without colons. An ETA of "14:00"
+                                    // becomes "1400", so HH:mm times give 8+4+8+4 = 24 characters.
+                                    // DateTime.Parse uses the service's current culture.
+                                    char[] tDateTimeString = (DateTime.Parse(pKeyCardData.ArrivalDate).ToString("yyyyMMdd") + pKeyCardData.ETA.Replace(":", "").ToString() + DateTime.Parse(pKeyCardData.DepartureDate).ToString("yyyyMMdd") + pKeyCardData.ETD.Replace(":", "").ToString()).ToCharArray();
+                                    // ProductName is passed as the room number.
+                                    char[] tProductString = pKeyCardData.ProductName.ToCharArray();
+                                    // The same gate string is sent for every card.
+                                    char[] tAccessString = "010203".ToCharArray();
+                                    char[] tGuestName = (pKeyCardData.ContactFirstName + " " + pKeyCardData.ContactLastName).ToCharArray();
+                                    char[] tGuestID = pKeyCardData.ContactID.ToString().ToCharArray();
+                                    char[] tTrackOne = "".ToCharArray();
+                                    char[] tTrackTwo = "".ToCharArray();
+
+                                    // overflag is 1 and breakfast is 0 for every card. Both track
+                                    // buffers are empty.
+                                    tResult = NewKey(tProductString, tAccessString, tDateTimeString, tGuestName, tGuestID, 1, out tUID, tTrackOne, tTrackTwo, 0);
+                                    if (tResult == 0)
+                                    {
+                                        // The reservation is marked as having a card only after NewKey
+                                        // returns 0.
+                                        CutKeycardService.SetReservationKeyCardCreatedTrue(pKeyCardData.VenueID, pKeyCardData.ReservationID);
+                                    }
+                                    else
+                                    {
+                                        // Codes outside 1–32 have no text, so the message is just "
+                                        // !". It is still non-empty, so the caller reports a failure.
+                                        tReturnValue = getFailReason(tResult) + " !";
+                                    }
                                 }
                                 else
                                 {
-                                    // Codes outside 1–32 have no text, so the message is just "
-                                    // !". It is still non-empty, so the caller reports a failure.
                                     tReturnValue = getFailReason(tResult) + " !";
                                 }
                             }
-                            else
+                            finally
                             {
-                                tReturnValue = getFailReason(tResult) + " !";
+                                // Runs after both successful and failed Init calls, so every Init
+                                // attempt that returns normally is followed by endsession, also
+                                // when building the card data throws.
+                                endsession();
                             }
-                            // Runs after both successful and failed Init calls, so every Init
-                            // attempt that returns normally is followed by endsession.
-                            endsession();
                         }
                         else
                         {
@@ -148,6 +155,7 @@ namespace CutKeycard
             catch (Exception ex)
             {
                 Logging.CustomLogger.CreateLog(-1, Infrastructure.Common.Enums.LordaliaLogType.General, "", ex);
+                tReturnValue = ex.Message;
             }
             return tReturnValue;
         }
@@ -293,6 +301,7 @@ namespace CutKeycard
                 {
                     int.TryParse(ob.ToString(), out tReturnValue);
                 }
+                rk.Close();
             }
             return tReturnValue;
         }

@@ -59,7 +59,8 @@ namespace CutKeycard
                     CutKeycardService.SetReservationKeyCardCreatedTrue(pKeyCardData.VenueID, pKeyCardData.ReservationID);
                     return "";
                 }
-                return tResponse;
+                // A connection closed without a reply gives null: no card is known to be cut.
+                return tResponse ?? "No reply from the encoder.";
             }
         }
     }

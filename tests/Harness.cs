@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Infrastructure.Common.Structs;
 using Xunit;
@@ -14,7 +15,8 @@ namespace CutKeycard.Tests
 {
     /// <summary>
     /// A peer on 127.0.0.1 that takes one connection, reads until the request is complete,
-    /// answers with the reply and keeps what it read, one char per byte.
+    /// answers with the reply (and, 200 ms later, with pLater when given) and keeps what it read,
+    /// one char per byte.
     /// </summary>
     sealed class LoopbackPeer
     {
@@ -22,7 +24,7 @@ namespace CutKeycard.Tests
         readonly Task<string> mReceived;
         public readonly int Port;
 
-        public LoopbackPeer(string pReply, Func<string, bool> pComplete)
+        public LoopbackPeer(string pReply, Func<string, bool> pComplete, string pLater = null)
         {
             TcpListener tListener = new TcpListener(IPAddress.Loopback, 0);
             tListener.Start();
@@ -43,6 +45,12 @@ namespace CutKeycard.Tests
                     }
                     byte[] tReply = Latin1.GetBytes(pReply);
                     tStream.Write(tReply, 0, tReply.Length);
+                    if (pLater != null)
+                    {
+                        Thread.Sleep(200);
+                        tReply = Latin1.GetBytes(pLater);
+                        tStream.Write(tReply, 0, tReply.Length);
+                    }
                     return tReceived;
                 }
             });
@@ -69,7 +77,7 @@ namespace CutKeycard.Tests
             return tApi;
         }
 
-        public static void SetField(string pName, string pValue)
+        public static void SetField(string pName, object pValue)
         {
             typeof(CutKeycardService).GetField(pName, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, pValue);
         }

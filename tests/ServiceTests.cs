@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -48,19 +49,45 @@ namespace CutKeycard.Tests
             CutKeycardService tService = new CutKeycardService();
             MethodInfo tTick = typeof(CutKeycardService).GetMethod("Timer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
 
-            // Provider 9 has no encoder, so the card is handed to CutKey and logged as completed.
+            // Ticks that come while a request is being cut leave the file for a later tick.
             File.WriteAllText(tRequest, "{ \"ReservationID\": 12, \"KeyCardProvider\": 9 }");
+            Harness.SetField("mBusy", true);
+            tTick.Invoke(tService, new object[] { null, null });
+            tTick.Invoke(tService, new object[] { null, null });
+            Assert.True(File.Exists(tRequest));
+            Harness.SetField("mBusy", false);
+
+            // Provider 9 has no encoder, so the card is handed to CutKey and logged as not supported.
             string tLog = Harness.LogOf(() => tTick.Invoke(tService, new object[] { null, null }));
             Assert.False(File.Exists(tRequest));
             Assert.Contains("Cutting request received.", tLog);
             Assert.Contains("Cutting card for Folio 12.", tLog);
-            Assert.Contains("Cutting card completed.", tLog);
+            Assert.Contains("Key card provider 9 is not supported.", tLog);
+            Assert.DoesNotContain("Cutting card completed.", tLog);
 
             File.WriteAllText(tRequest, "{ broken");
             tLog = Harness.LogOf(() => tTick.Invoke(tService, new object[] { null, null }));
             Assert.False(File.Exists(tRequest));
             Assert.Contains("JsonReaderException", tLog);
             Assert.DoesNotContain("Cutting card for Folio", tLog);
+        }
+
+        [Fact]
+        public void Service_PollsOnItsTimerUntilStopped()
+        {
+            string tRequest = Path.Combine(Path.GetTempPath(), "cutkeycard-test.dat");
+            Harness.SetField("mFilename", tRequest);
+            CutKeycardService tService = new CutKeycardService();
+            typeof(CutKeycardService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tService, new object[] { new string[0] });
+            File.WriteAllText(tRequest, "{ \"ReservationID\": 0 }");
+            for (int i = 0; i < 70 && File.Exists(tRequest); i++) Thread.Sleep(100);
+            Assert.False(File.Exists(tRequest));
+
+            typeof(CutKeycardService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tService, null);
+            File.WriteAllText(tRequest, "{ \"ReservationID\": 0 }");
+            Thread.Sleep(6000);
+            Assert.True(File.Exists(tRequest));
+            File.Delete(tRequest);
         }
 
         [Fact]
