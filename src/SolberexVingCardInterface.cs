@@ -9,7 +9,7 @@ namespace CutKeycard
     /// <summary>
     /// A TCP client for the Ving encoder. Salto and Miwa send the same one-line request with
     /// their own lock system name. CheckInGuest returns "" on success and when there is nothing
-    /// to do, and the encoder's message otherwise.
+    /// to do, and the encoder's message, or "No reply from the encoder.", otherwise.
     /// </summary>
     public class SolberexVingCardInterface
     {
