@@ -76,8 +76,7 @@ namespace CutKeycard
                     // Split always returns at least one element, so index 0 exists.
                     if (tResponseParts != null && tResponseParts.Length > 0)
                     {
-                        string Code = tResponseParts[0];
-                        switch (Code)
+                        switch (tResponseParts[0])
                         {
                             case "0":
                                 {
@@ -192,7 +191,7 @@ namespace CutKeycard
             // Empty fields are skipped together with their separator.
             for (int i = 0; i < tPayLoadData.Count; i++)
             {
-                if (tPayLoadData[i].ToString().Length > 0)
+                if (tPayLoadData[i].Length > 0)
                 {
                     // No separator goes between the first two fields. Terminal "01" with a new
                     // card and room 101 gives "0103I|R101|N...".
@@ -200,7 +199,7 @@ namespace CutKeycard
                     {
                         tPayLoad += "|";
                     }
-                    tPayLoad += tPayLoadData[i].ToString();
+                    tPayLoad += tPayLoadData[i];
                 }
             }
 
@@ -341,7 +340,7 @@ namespace CutKeycard
                 }
             }
 
-            byte tReturnValue = (byte)tLowerBits;
+            byte tReturnValue = tLowerBits;
             tReturnValue |= (byte)(pUpperBits << 4);
 
             return tReturnValue;

@@ -106,7 +106,7 @@ namespace CutKeycard
                                     // departure yyyyMMdd, then ETD without colons. An ETA of "14:00"
                                     // becomes "1400", so HH:mm times give 8+4+8+4 = 24 characters.
                                     // DateTime.Parse uses the service's current culture.
-                                    char[] tDateTimeString = (DateTime.Parse(pKeyCardData.ArrivalDate).ToString("yyyyMMdd") + pKeyCardData.ETA.Replace(":", "").ToString() + DateTime.Parse(pKeyCardData.DepartureDate).ToString("yyyyMMdd") + pKeyCardData.ETD.Replace(":", "").ToString()).ToCharArray();
+                                    char[] tDateTimeString = (DateTime.Parse(pKeyCardData.ArrivalDate).ToString("yyyyMMdd") + pKeyCardData.ETA.Replace(":", "") + DateTime.Parse(pKeyCardData.DepartureDate).ToString("yyyyMMdd") + pKeyCardData.ETD.Replace(":", "")).ToCharArray();
                                     // ProductName is passed as the room number.
                                     char[] tProductString = pKeyCardData.ProductName.ToCharArray();
                                     // The same gate string is sent for every card.
