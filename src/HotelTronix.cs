@@ -263,7 +263,7 @@ namespace CutKeycard
         }
 
         /// <summary>
-        /// Reads at most 1024 bytes in one Receive call and keeps only the bytes received.
+        /// Reads at most pLength bytes in one Receive call and keeps only the bytes received.
         /// </summary>
         private static string getSocketData(Socket pSocket, int pLength)
         {
@@ -272,7 +272,7 @@ namespace CutKeycard
             {
                 if (pSocket.Available > 0)
                 {
-                    Byte[] receiveBytes = new byte[1024];
+                    Byte[] receiveBytes = new byte[pLength];
                     Array.Resize(ref receiveBytes, pSocket.Receive(receiveBytes));
                     tReturnValue = GetString(receiveBytes);
 

@@ -168,11 +168,11 @@ namespace CutKeycard
         {
             if (pKeyCardUserGroup == TMPublisher.ds9097e.ToString())
             {
-                return 1;
+                return (int)TMPublisher.ds9097e;
             }
             else if (pKeyCardUserGroup == TMPublisher.ds9097u.ToString())
             {
-                return 5;
+                return (int)TMPublisher.ds9097u;
             }
             else
             {
@@ -187,15 +187,15 @@ namespace CutKeycard
         {
             if (pKeyCardUserType == Publisher.AutomaticPublishingmachine.ToString())
             {
-                return 1;
+                return (int)Publisher.AutomaticPublishingmachine;
             }
             else if (pKeyCardUserType == Publisher.manualdistributionMachine.ToString())
             {
-                return 0;
+                return (int)Publisher.manualdistributionMachine;
             }
             else if (pKeyCardUserType == Publisher.msr206.ToString())
             {
-                return 2;
+                return (int)Publisher.msr206;
             }
             else
             {
