@@ -238,14 +238,14 @@ namespace CutKeycard
         /// XORs every byte except the first one. For 02 41 03 this is 0x41 ^ 0x03 = 0x42. Null or
         /// empty input gives 0.
         /// </summary>
-        private static byte GetBCC(byte[] inputStream)
+        private static byte GetBCC(byte[] bytes)
         {
             byte tReturnValue = 0x00;
-            if (inputStream != null && inputStream.Length > 0)
+            if (bytes != null && bytes.Length > 0)
             {
-                for (int i = 1; i < inputStream.Length; i++)
+                for (int i = 1; i < bytes.Length; i++)
                 {
-                    tReturnValue = (byte)(tReturnValue ^ inputStream[i]);
+                    tReturnValue = (byte)(tReturnValue ^ bytes[i]);
                 }
             }
             return tReturnValue;
